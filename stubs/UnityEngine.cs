@@ -32,13 +32,15 @@ namespace UnityEngine
         public override int GetHashCode() => _id;
 
         public static T FindObjectOfType<T>() where T : Component =>
-            GameObject.all.Where(g => !g.destroyed).Select(g => g.GetComponent<T>()).FirstOrDefault(c => c != null);
+            GameObject.Live.SelectMany(g => g.live).OfType<T>().FirstOrDefault();
     }
 
     public sealed class GameObject : Object
     {
         internal static readonly List<GameObject> all = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
+        internal static IEnumerable<GameObject> Live => all.Where(g => !g.destroyed);
+        internal IEnumerable<Component> live => components.Where(c => !c.destroyed);
         public string name;
         public Transform transform { get; }
 
@@ -58,7 +60,7 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
+        public T GetComponent<T>() => live.OfType<T>().FirstOrDefault();
 
         /// <summary>Calls the named method, public or not, on every component that has one.</summary>
         public void SendMessage(string method)
@@ -87,8 +89,7 @@ namespace UnityEngine
         }
 
         public T[] GetComponentsInChildren<T>() =>
-            GameObject.all.Where(g => !g.destroyed && g.transform.IsChildOf(transform))
-                .SelectMany(g => g.components.Where(c => !c.destroyed).OfType<T>()).ToArray();
+            GameObject.Live.Where(g => g.transform.IsChildOf(transform)).SelectMany(g => g.live).OfType<T>().ToArray();
     }
 
     public class Transform : Component
@@ -156,8 +157,7 @@ namespace UnityEngine
     {
         /// <summary>Every enabled collider, not destroyed, whose bounds touch the sphere.</summary>
         public static Collider[] OverlapSphere(Vector3 position, float radius) =>
-            GameObject.all.Where(g => !g.destroyed)
-                .SelectMany(g => g.components.Where(c => !c.destroyed).OfType<Collider>())
+            GameObject.Live.SelectMany(g => g.live).OfType<Collider>()
                 .Where(c => c.enabled && c.bounds.SqrDistance(position) <= radius * radius).ToArray();
     }
 
