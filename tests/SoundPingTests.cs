@@ -94,8 +94,8 @@ namespace SoundPing.Tests
         [Fact]
         public void ShowMarkers_TheExampleSceneDrawsEachKindOfMarker()
         {
-            string[] frames = World.Run(File.ReadAllLines("scene.txt")).Split("DrawTexture", 2);
-            string output = "DrawTexture" + frames[1];
+            string output = World.Run(File.ReadAllLines("scene.txt"));
+            output = output.Substring(output.IndexOf("DrawTexture"));
             Assert.Matches(@"DrawTexture \d+ .* rotated 0\nDrawTexture \d+ .* rotated 0\n.*""Troll \(idle\) 20 m"".*LowerCenter", output);
             Assert.Matches(@"rotated 0\n.*""Grey Wolf \(attack\) 21 m"".*MiddleRight", output);
             Assert.Matches(@"rotated 135\n.*""Greyling \(footsteps\) 14 m"".*MiddleLeft", output);
