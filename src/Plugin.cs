@@ -727,7 +727,7 @@ namespace SoundPing
                 float fullBehind = SoundPingPlugin.BehindFull.Value;
                 bool beyondStart = abs >= start;
                 bool atFullBehind = abs >= fullBehind;
-                float as_ = size * 0.8f;
+                float arrowSize = size * 0.8f;
 
                 // Within BehindStartAngle the arrow sits at the left or right edge. Each side has
                 // its own counter, so rows stack down from 34% of the height, 72 px apart.
@@ -736,10 +736,10 @@ namespace SoundPing
                     int row = rightSide ? right++ : left++;
                     float x = rightSide ? w - 44f : 44f;
                     float y = h * 0.34f + row * 72f;
-                    DrawArrow(x, y, as_, rightSide ? 0f : 180f, fresh);
+                    DrawArrow(x, y, arrowSize, rightSide ? 0f : 180f, fresh);
                     DrawLabel(rightSide
-                        ? new Rect(x - as_ / 2f - 8f - 320f, y - textH / 2f, 320f, textH)
-                        : new Rect(x + as_ / 2f + 8f, y - textH / 2f, 320f, textH),
+                        ? new Rect(x - arrowSize / 2f - 8f - 320f, y - textH / 2f, 320f, textH)
+                        : new Rect(x + arrowSize / 2f + 8f, y - textH / 2f, 320f, textH),
                         text, alpha, fontSize, rightSide ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft);
                 }
                 else if (atFullBehind)
@@ -750,8 +750,8 @@ namespace SoundPing
                     // cycling DownOffsets slot, with the label above the arrow.
                     float x = w / 2f + DownOffsets[slot % DownOffsets.Length];
                     float y = h - 80f;
-                    DrawArrow(x, y, as_, 90f, fresh);
-                    DrawLabel(new Rect(x - 160, y - as_ / 2f - 6f - textH, 320, textH),
+                    DrawArrow(x, y, arrowSize, 90f, fresh);
+                    DrawLabel(new Rect(x - 160, y - arrowSize / 2f - 6f - textH, 320, textH),
                               text, alpha, fontSize, TextAnchor.LowerCenter);
                 }
                 else
@@ -762,10 +762,10 @@ namespace SoundPing
                     int row = rightSide ? upRight++ : upLeft++;
                     float x = rightSide ? w - 60f : 60f;
                     float y = h - 90f - row * 72f;
-                    DrawArrow(x, y, as_, rightSide ? 45f : 135f, fresh);
+                    DrawArrow(x, y, arrowSize, rightSide ? 45f : 135f, fresh);
                     DrawLabel(rightSide
-                        ? new Rect(x - as_ / 2f - 8f - 320f, y - textH / 2f, 320f, textH)
-                        : new Rect(x + as_ / 2f + 8f, y - textH / 2f, 320f, textH),
+                        ? new Rect(x - arrowSize / 2f - 8f - 320f, y - textH / 2f, 320f, textH)
+                        : new Rect(x + arrowSize / 2f + 8f, y - textH / 2f, 320f, textH),
                         text, alpha, fontSize, rightSide ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft);
                 }
             }
