@@ -141,7 +141,7 @@ namespace SoundPing
 
     /// <summary>
     /// One tracked creature. Ch, Name and Head are set when the entry is first created. Time, Range
-    /// and Label are refreshed by each new sound. Dist, Sp and OnScreen are recomputed by
+    /// and Label are refreshed by each new sound. Dist, ScreenPoint and OnScreen are recomputed by
     /// Overlay.Draw on every repaint.
     /// </summary>
     internal class Entry
@@ -169,7 +169,7 @@ namespace SoundPing
         /// Result of Camera.WorldToScreenPoint: x and y in pixels with y counted from the bottom, z
         /// the depth in front of the camera.
         /// </summary>
-        public Vector3 Sp;
+        public Vector3 ScreenPoint;
         public bool OnScreen;
     }
 
@@ -655,13 +655,13 @@ namespace SoundPing
 
                 e.Dist = Vector3.Distance(local.transform.position, e.Ch.transform.position);
                 Vector3 head = e.Ch.transform.position + Vector3.up * e.Head;
-                e.Sp = cam.WorldToScreenPoint(head);
+                e.ScreenPoint = cam.WorldToScreenPoint(head);
                 // In view only if the head point is in front of the camera (z above 0.1) and
                 // inside the screen rectangle; points behind the camera can project to
                 // valid-looking x and y.
-                e.OnScreen = e.Sp.z > 0.1f &&
-                    e.Sp.x >= 0f && e.Sp.x <= Screen.width &&
-                    e.Sp.y >= 0f && e.Sp.y <= Screen.height;
+                e.OnScreen = e.ScreenPoint.z > 0.1f &&
+                    e.ScreenPoint.x >= 0f && e.ScreenPoint.x <= Screen.width &&
+                    e.ScreenPoint.y >= 0f && e.ScreenPoint.y <= Screen.height;
 
                 // Near on-screen creatures are left out before sorting, so they take no place in
                 // the MaxShown limit; a HideOnScreenWithin of 0 hides none.
@@ -703,10 +703,10 @@ namespace SoundPing
                     // The marker and its name together stay above the creature's head, not
                     // over it. DrawPing is a ring plus a dot that is 0.6 x size across, hence
                     // the 0.6 factor.
-                    float x = e.Sp.x;
-                    // Screen y counts from the bottom but GUI y from the top, hence h - Sp.y. The
-                    // marker's centre is then lifted by 0.6 × size.
-                    float y = h - e.Sp.y - size * 0.6f;
+                    float x = e.ScreenPoint.x;
+                    // Screen y counts from the bottom but GUI y from the top, hence
+                    // h - ScreenPoint.y. The marker's centre is then lifted by 0.6 × size.
+                    float y = h - e.ScreenPoint.y - size * 0.6f;
                     DrawPing(x, y, size, fresh);
                     DrawLabel(new Rect(x - 160, y - size * 0.8f - textH, 320, textH),
                               text, alpha, fontSize, TextAnchor.LowerCenter);
