@@ -381,14 +381,14 @@ namespace SoundPing
             Collider[] cols = ch.GetComponentsInChildren<Collider>();
             // Starts at the origin height, so colliders lying wholly below it never lower the
             // result.
-            float o = ch.transform.position.y, top = o;
+            float originY = ch.transform.position.y, top = originY;
             foreach (var c in cols)
                 if (c.enabled && !c.isTrigger) top = Mathf.Max(top, c.bounds.max.y);
             // If no enabled solid collider reaches more than 0.1 m above the origin, a fixed 1.5 m
             // is used. Otherwise 0.4 m of headroom is added and the result clamped to 0.8–8 m, so
             // a top 2 m up gives 2.4 m and a 12 m top gives 8 m.
-            if (top <= o + 0.1f) return 1.5f;
-            return Mathf.Clamp(top - o + 0.4f, 0.8f, 8f);
+            if (top <= originY + 0.1f) return 1.5f;
+            return Mathf.Clamp(top - originY + 0.4f, 0.8f, 8f);
         }
 
         internal static void Register(Character ch, Vector3 soundPos, string sfxName, AudioSource src,
