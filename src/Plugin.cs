@@ -378,11 +378,10 @@ namespace SoundPing
         // Top of the character's own solid colliders, above its origin.
         private static float HeadOffset(Character ch)
         {
-            Collider[] cols = ch.GetComponentsInChildren<Collider>();
             // Starts at the origin height, so colliders lying wholly below it never lower the
             // result.
             float originY = ch.transform.position.y, top = originY;
-            foreach (var c in cols)
+            foreach (var c in ch.GetComponentsInChildren<Collider>())
                 if (c.enabled && !c.isTrigger) top = Mathf.Max(top, c.bounds.max.y);
             // If no enabled solid collider reaches more than 0.1 m above the origin, a fixed 1.5 m
             // is used. Otherwise 0.4 m of headroom is added and the result clamped to 0.8–8 m, so
@@ -410,12 +409,11 @@ namespace SoundPing
             float srcMax = src != null ? src.maxDistance : -1f;
             if (SoundPingPlugin.UseAudioMaxDistance.Value && srcMax > 1f)
                 max = Mathf.Min(max, srcMax);
-            string key = sfxName + "|" + kind.ToString();
             // The log line is written only for the first sound of each name and kind, and before
             // the distance test, so sounds that turn out too far away still show up in the log
             // once.
-            if (_rangeLogged.Add(key))
-                Dbg("sound " + sfxName + " (" + kind.ToString() + ", " + label + ") for " + ch.m_name +
+            if (_rangeLogged.Add(sfxName + "|" + kind))
+                Dbg("sound " + sfxName + " (" + kind + ", " + label + ") for " + ch.m_name +
                     ": AudioSource.maxDistance=" + srcMax.ToString("F0") + ", effective range=" + max.ToString("F0"));
 
             // Distance is measured from the player to where the sound started, not to the
@@ -723,10 +721,8 @@ namespace SoundPing
                 float ang = Vector3.SignedAngle(fwd, to, Vector3.up); // + = to the player's right
                 float abs = Mathf.Abs(ang);
                 bool rightSide = ang > 0f;
-                float start = SoundPingPlugin.BehindStart.Value;
-                float fullBehind = SoundPingPlugin.BehindFull.Value;
-                bool beyondStart = abs >= start;
-                bool atFullBehind = abs >= fullBehind;
+                bool beyondStart = abs >= SoundPingPlugin.BehindStart.Value;
+                bool atFullBehind = abs >= SoundPingPlugin.BehindFull.Value;
                 float arrowSize = size * 0.8f;
 
                 // Within BehindStartAngle the arrow sits at the left or right edge. Each side has
