@@ -284,18 +284,12 @@ namespace UnityEngine
         public TextureWrapMode wrapMode;
     }
 
+    /// <summary>Nothing is rendered, so its pixels are not kept.</summary>
     public class Texture2D : Texture
     {
-        private readonly int _width;
-        private readonly Color[] _pixels;
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
 
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-        {
-            _width = width;
-            _pixels = new Color[width * height];
-        }
-
-        public void SetPixel(int x, int y, Color color) => _pixels[y * _width + x] = color;
+        public void SetPixel(int x, int y, Color color) { }
         public void Apply() { }
     }
 
